@@ -1,0 +1,10 @@
+namespace Obrilia;
+
+//--- Custom view resource defintion for _Microsoft.Android.Resource.Designer
+
+public partial class Resource : _Microsoft.Android.Resource.Designer.ResourceConstant
+{
+    public Resource()
+    {
+    }
+}

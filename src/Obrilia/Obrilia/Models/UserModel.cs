@@ -1,0 +1,5 @@
+namespace Obrilia.Models;
+
+class UserModel
+{
+}

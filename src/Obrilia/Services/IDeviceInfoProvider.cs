@@ -1,0 +1,6 @@
+namespace Obrilia.Services;
+
+public interface IDeviceInfoProvider
+{
+    Task<DeviceInfo> GetDeviceInfoAsync();
+}

@@ -1,0 +1,9 @@
+namespace Obrilia.Views;
+
+public partial class CallPage : ContentPage
+{
+	public CallPage()
+	{
+		InitializeComponent();
+	}
+}
