@@ -74,7 +74,7 @@ public sealed class CallMediaSessionService : IAsyncDisposable
         return true;
     }
 
-    public async Task StopAsync(bool sendHangup, CancellationToken cancellationToken = default)
+    public async Task StopAsync(bool notifyRemote = true, CancellationToken cancellationToken = default)
     {
         if (!_isRunning && _socketClient is null)
         {
@@ -83,7 +83,7 @@ public sealed class CallMediaSessionService : IAsyncDisposable
 
         try
         {
-            if (sendHangup && _socketClient is not null)
+            if (notifyRemote && _socketClient is not null)
             {
                 await _socketClient.SendControlAsync("hangup", cancellationToken);
             }

@@ -243,6 +243,8 @@ namespace Obrilia.Services
                     return null;
 
                 var endpoint = isImage ? "https://api-routes.example/images/" : "https://api-routes.example/attachments/";
+                if (Application.Current?.Resources?.TryGetValue(isImage ? "ImagesEndpoint" : "AttachmentsEndpoint", out var configured) == true && configured is string configuredEndpoint)
+                    endpoint = configuredEndpoint;
                 var query = $"{endpoint}?id={mediaId}";
 
                 var http = _auth.CreateHttpClientWithAutoRefresh();

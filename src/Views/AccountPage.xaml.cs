@@ -549,7 +549,7 @@ public partial class AccountPage : ContentPage
         var window = Application.Current?.Windows.FirstOrDefault();
         if (window != null)
         {
-            window.Page = nav;
+            window.Page = new AppShell();
         }
 
         return Task.CompletedTask;

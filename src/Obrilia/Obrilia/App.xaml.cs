@@ -50,8 +50,34 @@ namespace Obrilia
             HandleDeepLink();
         }
 
+        protected override void OnAppLinkRequestReceived(Uri uri)
+        {
+            base.OnAppLinkRequestReceived(uri);
+
+            // …/app/find/NATHLINK (also obrilia://app/find/NATHLINK)
+            var fullPath = uri.OriginalString.TrimEnd('/');
+            if (fullPath.Contains("app/find"))
+            {
+                var nathlink = fullPath.Split('/')[^1];
+                if (!string.IsNullOrEmpty(nathlink))
+                {
+                    DeepLinkNathlink = nathlink;
+                }
+            }
+
+            HandleDeepLink();
+        }
+
         private void HandleDeepLink()
         {
+            if (string.IsNullOrWhiteSpace(DeepLinkNathlink) || Shell.Current == null)
+                return;
+
+            var nathlink = DeepLinkNathlink;
+            MainThread.BeginInvokeOnMainThread(async () =>
+            {
+                try { await Shell.Current.GoToAsync($"app/find/{nathlink}"); } catch { }
+            });
         }
     }
 }

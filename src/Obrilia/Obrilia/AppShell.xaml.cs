@@ -13,6 +13,7 @@ namespace Obrilia
 
             // Đăng ký route động
             Routing.RegisterRoute("app/find/{nathlink}", typeof(StartChatPage));
+            Routing.RegisterRoute("callsession", typeof(CallSessionPage));
         }
 
         protected override async void OnNavigating(ShellNavigatingEventArgs args)

@@ -192,6 +192,9 @@ public partial class CallSessionPage : ContentPage
 
     private async void OnDeclineClicked(object sender, EventArgs e)
     {
+        if (IsIncomingCall && !_mediaStarted && App.DeviceAgent != null)
+            await App.DeviceAgent.SignalCallResponseAsync(CallId, "decline");
+
         if (_mediaSession != null)
             await _mediaSession.StopAsync();
 

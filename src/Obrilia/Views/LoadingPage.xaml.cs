@@ -104,6 +104,8 @@ public partial class LoadingPage : ContentPage
 
         if (!string.IsNullOrEmpty(apiKey))
         {
+            await NotificationsService.RequestPermissionAsync();
+            await MainThread.InvokeOnMainThreadAsync(() => BackgroundExecutionService.EnsureBackgroundAccessAsync(this));
             App.DeviceAgent = _agent;
             await _agent.RegisterDeviceAsync(apiKey);
             await _agent.StartAsync();
@@ -182,7 +184,7 @@ public partial class LoadingPage : ContentPage
             var window = Application.Current?.Windows.FirstOrDefault();
             if (window != null)
             {
-                window.Page = navPage;
+                window.Page = new AppShell();
             }
         });
     }

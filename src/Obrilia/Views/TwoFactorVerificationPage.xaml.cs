@@ -36,7 +36,7 @@ public partial class TwoFactorVerificationPage : ContentPage
 
             if (result.Success)
             {
-                await Shell.Current.GoToAsync("//chats");
+                await Navigation.PushAsync(new LoadingPage());
             }
             else
             {

@@ -24,6 +24,7 @@ public partial class GroupsPage : ContentPage
     public GroupsPage(ChatService chatService, AuthService auth)
     {
         InitializeComponent();
+        GroupsCollectionView.ItemsSource = Chats;
         _chatService = chatService;
         _auth = auth;
     }
@@ -118,6 +119,15 @@ public partial class GroupsPage : ContentPage
     {
         SetFooterSelected(_settingsBtn);
         await Navigation.PushAsync(new SettingsPage());
+    }
+
+    private async void OnGroupSelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (e.CurrentSelection?.FirstOrDefault() is ChatItem chat)
+        {
+            GroupsCollectionView.SelectedItem = null;
+            await Navigation.PushAsync(new RoomPage(chat.Id.ToString(), chat.Name ?? string.Empty, chat.Timestamp.ToString("u"), chat.RoomType, chat.AvatarUrl, chat.Messages));
+        }
     }
 
     private async Task RefreshGroupsAsync()

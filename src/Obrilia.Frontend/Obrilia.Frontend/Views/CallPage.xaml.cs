@@ -43,7 +43,7 @@ public partial class CallPage : ContentPage
         {
             var token = await _auth.GetOrRefreshAccessTokenAsync();
             if (!string.IsNullOrWhiteSpace(token))
-                Navigation.PushAsync(new CallSessionPage(token));
+                await RefreshContactsAsync();
         }
     }
 

@@ -1,9 +1,0 @@
-namespace Obrilia.Views;
-
-public partial class CallPage : ContentPage
-{
-	public CallPage()
-	{
-		InitializeComponent();
-	}
-}

@@ -1,0 +1,9 @@
+namespace Obrilia.Views.Shared;
+
+public partial class HeaderView : ContentView
+{
+    public HeaderView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,73 @@
+// Stand-in for the phone (stubs/Device): the device's UI thread, one queue of posted work.
+using System.Collections.Concurrent;
+
+namespace Obrilia.Device;
+
+public sealed class UiLoop : SynchronizationContext
+{
+    readonly BlockingCollection<(SendOrPostCallback Callback, object? State)> _queue = new();
+    readonly Thread _thread;
+    int _busy;
+    long _lastWork = Environment.TickCount64;
+
+    public UiLoop()
+    {
+        _thread = new Thread(Run) { IsBackground = true, Name = "UI" };
+        _thread.Start();
+    }
+
+    public bool IsUiThread => Thread.CurrentThread == _thread;
+
+    public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
+
+    public override void Send(SendOrPostCallback d, object? state)
+    {
+        if (IsUiThread)
+        {
+            d(state);
+            return;
+        }
+
+        using var done = new ManualResetEventSlim();
+        Exception? error = null;
+        Post(_ =>
+        {
+            try { d(state); }
+            catch (Exception ex) { error = ex; }
+            finally { done.Set(); }
+        }, null);
+        done.Wait();
+        if (error is not null)
+            throw error;
+    }
+
+    public override SynchronizationContext CreateCopy() => this;
+
+    // Waits until the UI thread has had nothing to do for quietMs (or maxMs has passed).
+    public void Settle(int quietMs = 400, int maxMs = 8000)
+    {
+        var start = Environment.TickCount64;
+        while (Environment.TickCount64 - start < maxMs)
+        {
+            if (_queue.Count == 0 && Volatile.Read(ref _busy) == 0 && Environment.TickCount64 - Interlocked.Read(ref _lastWork) >= quietMs)
+                return;
+            Thread.Sleep(25);
+        }
+    }
+
+    void Run()
+    {
+        SetSynchronizationContext(this);
+        foreach (var (callback, state) in _queue.GetConsumingEnumerable())
+        {
+            Interlocked.Exchange(ref _busy, 1);
+            try { callback(state); }
+            catch (Exception ex) { Console.Error.WriteLine($"! UI thread: {ex.GetType().Name}: {ex.Message}"); }
+            finally
+            {
+                Interlocked.Exchange(ref _lastWork, Environment.TickCount64);
+                Interlocked.Exchange(ref _busy, 0);
+            }
+        }
+    }
+}
