@@ -261,7 +261,7 @@ public sealed class Phone
     static string? Describe(Element e) => e switch
     {
         Label label => TextOf(label),
-        Button button => $"[{button.Text}]",
+        Button button => $"[{button.Text}]" + (button.TextColor is null ? "" : " " + button.TextColor.ToArgbHex()),
         Entry entry => $"[{(entry.IsPassword ? new string('*', entry.Text?.Length ?? 0) : entry.Text)}] ({entry.Placeholder})",
         CheckBox box => box.IsChecked ? "[x]" : "[ ]",
         Picker picker => $"<{picker.SelectedItem ?? picker.Title}>",

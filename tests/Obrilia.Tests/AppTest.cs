@@ -37,9 +37,9 @@ public abstract class AppTest : IDisposable
 
     protected static string NewName(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
 
-    protected string StartPhone(string? mic = null, string? speaker = null)
+    protected string StartPhone(string? mic = null, string? speaker = null, string? data = null)
     {
-        var data = Path.Combine(Path.GetTempPath(), "obrilia-test-" + Guid.NewGuid().ToString("N"));
+        data ??= Path.Combine(Path.GetTempPath(), "obrilia-test-" + Guid.NewGuid().ToString("N"));
         Phone = new Phone(data, mic, speaker);
         Screen = Phone.Start();
         // The settings point at 127.0.0.1:5080/5081; this run's server listens on other ports.
@@ -51,6 +51,14 @@ public abstract class AppTest : IDisposable
                         dictionary[key] = key == "TcpPort" ? Server.TcpPort.ToString() : value.Replace(":5080", $":{Server.HttpPort}");
         });
         return Screen = Phone.Run("wait 1600");
+    }
+
+    // Leaving the app (its process dies) and starting it again on the same data folder.
+    protected string RestartPhone()
+    {
+        var data = DeviceHost.DataDirectory;
+        Dispose();
+        return StartPhone(data: data);
     }
 
     protected string Run(params string[] commands)
@@ -132,7 +140,7 @@ public sealed class Api
 
     public async Task<JsonElement> SendAsync(HttpMethod method, string path, object? body = null)
     {
-        using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body) };
+        using var request = new HttpRequestMessage(method, path) { Content = body as HttpContent ?? (body is null ? null : JsonContent.Create(body)) };
         if (Access.Length > 0)
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Access);
         using var response = await _http.SendAsync(request);

@@ -35,6 +35,7 @@ public partial class CallPage : ContentPage
 
     protected override async void OnAppearing()
     {
+        Footer.SetActiveTab("Calls");
         await ResolveCurrentUserHandlesAsync();
         LoadContactsFromCache();
         LoadCallLogsFromCache();
