@@ -250,7 +250,7 @@ namespace Obrilia.Services
             return user;
         }
 
-        private static string? ReadError(string body)
+        internal static string? ReadError(string body)
         {
             try
             {
@@ -268,7 +268,7 @@ namespace Obrilia.Services
             return null;
         }
 
-        private static string GetResourceEndpoint(string key, string fallback)
+        internal static string GetResourceEndpoint(string key, string fallback)
         {
             try
             {

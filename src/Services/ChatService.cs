@@ -46,19 +46,19 @@ namespace Obrilia.Services
 
         public Task<Message?> SendMessageAsync(string roomId, string content)
         {
-            var endpoint = GetResourceEndpoint("MessagesEndpoint", "https://api-routes.example/messages/");
+            var endpoint = AuthService.GetResourceEndpoint("MessagesEndpoint", "https://api-routes.example/messages/");
             return SendAsync<Message>(HttpMethod.Post, endpoint, JsonContent.Create(new { chat_room = int.Parse(roomId), content }));
         }
 
         public Task<ApiImageItem?> UploadImageAsync(string roomId, FileResult file)
         {
-            var endpoint = GetResourceEndpoint("ImagesEndpoint", "https://api-routes.example/images/");
+            var endpoint = AuthService.GetResourceEndpoint("ImagesEndpoint", "https://api-routes.example/images/");
             return UploadAsync<ApiImageItem>(endpoint, roomId, file);
         }
 
         public Task<ApiAttachmentItem?> UploadAttachmentAsync(string roomId, FileResult file)
         {
-            var endpoint = GetResourceEndpoint("AttachmentsEndpoint", "https://api-routes.example/attachments/");
+            var endpoint = AuthService.GetResourceEndpoint("AttachmentsEndpoint", "https://api-routes.example/attachments/");
             return UploadAsync<ApiAttachmentItem>(endpoint, roomId, file);
         }
 
@@ -74,7 +74,7 @@ namespace Obrilia.Services
             if (response.IsSuccessStatusCode)
                 return (await response.Content.ReadFromJsonAsync<ApiChatItem>(), null);
 
-            return (null, ReadError(await response.Content.ReadAsStringAsync()) ?? $"{(int)response.StatusCode} {response.ReasonPhrase}");
+            return (null, AuthService.ReadError(await response.Content.ReadAsStringAsync()) ?? $"{(int)response.StatusCode} {response.ReasonPhrase}");
         }
 
         private async Task<T?> UploadAsync<T>(string endpoint, string roomId, FileResult file) where T : class
@@ -109,42 +109,6 @@ namespace Obrilia.Services
             return request;
         }
 
-        private static string ChatsEndpoint => GetResourceEndpoint("ChatsEndpoint", "https://api-routes.example/chats/");
-
-        private static string? ReadError(string body)
-        {
-            try
-            {
-                using var doc = JsonDocument.Parse(body);
-                foreach (var name in new[] { "detail", "error" })
-                {
-                    if (doc.RootElement.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String)
-                        return value.GetString();
-                }
-            }
-            catch
-            {
-            }
-
-            return null;
-        }
-
-        private static string GetResourceEndpoint(string key, string fallback)
-        {
-            try
-            {
-                if (Application.Current?.Resources?.TryGetValue(key, out var value) == true &&
-                    value is string endpoint &&
-                    !string.IsNullOrWhiteSpace(endpoint))
-                {
-                    return endpoint.EndsWith('/') ? endpoint : $"{endpoint}/";
-                }
-            }
-            catch
-            {
-            }
-
-            return fallback;
-        }
+        private static string ChatsEndpoint => AuthService.GetResourceEndpoint("ChatsEndpoint", "https://api-routes.example/chats/");
     }
 }

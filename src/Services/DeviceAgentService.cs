@@ -124,7 +124,7 @@ namespace Obrilia.Services
             return root.TryGetProperty(name, out var value) ? value.ToString() : null;
         }
 
-        private static string GetResourceValue(string key, string fallback)
+        internal static string GetResourceValue(string key, string fallback)
         {
             try
             {

@@ -189,7 +189,7 @@ public partial class ChatsPage : ContentPage
         return apiItem.Name;
     }
 
-    private static ChatItem MapChat(Obrilia.Models.ApiChatItem apiItem, HashSet<string>? myHandles)
+    internal static ChatItem MapChat(Obrilia.Models.ApiChatItem apiItem, HashSet<string>? myHandles)
     {
         var orderedMessages = OrderMessages(apiItem.Messages);
         var primaryMessage = PickLatestMessage(orderedMessages);

@@ -38,7 +38,7 @@ public partial class UnreadPage : ContentPage
 
             Chats.Clear();
             foreach (var apiItem in (response?.Results ?? []).Where(chat => chat.UnreadCount > 0))
-                Chats.Add(MapChat(apiItem));
+                Chats.Add(ChatsPage.MapChat(apiItem, null));
         }
         catch
         {
@@ -48,38 +48,6 @@ public partial class UnreadPage : ContentPage
         {
             EmptyLabel.IsVisible = Chats.Count == 0;
         }
-    }
-
-    private static ChatItem MapChat(ApiChatItem apiItem)
-    {
-        var messages = (apiItem.Messages ?? []).OrderBy(message => message.Timestamp ?? DateTime.MinValue).ThenBy(message => message.Id).ToList();
-        var lastMessage = messages.LastOrDefault();
-
-        return new ChatItem
-        {
-            Id = apiItem.Id,
-            Name = apiItem.Name ?? string.Empty,
-            LastMessage = lastMessage is null ? null : MapMessage(lastMessage, apiItem.Id),
-            Timestamp = lastMessage?.Timestamp ?? apiItem.CreatedAt ?? DateTime.UtcNow,
-            AvatarUrl = string.IsNullOrWhiteSpace(apiItem.PictureUrl) ? apiItem.Picture ?? string.Empty : apiItem.PictureUrl,
-            RoomType = apiItem.RoomType ?? string.Empty,
-            Participants = apiItem.Participants?.Where(participant => !string.IsNullOrWhiteSpace(participant)).ToList(),
-            UnreadCount = apiItem.UnreadCount,
-            Messages = messages.Select(message => MapMessage(message, apiItem.Id)).ToList()
-        };
-    }
-
-    private static ChatItem.Message MapMessage(Message message, int chatId)
-    {
-        return new ChatItem.Message
-        {
-            Id = message.Id,
-            Sender = message.SenderString,
-            SenderName = message.SenderName,
-            Content = message.Content,
-            Timestamp = message.Timestamp ?? DateTime.UtcNow,
-            ChatRoom = chatId
-        };
     }
 
     private async void OnChatSelectionChanged(object sender, SelectionChangedEventArgs e)

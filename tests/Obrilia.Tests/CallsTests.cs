@@ -186,7 +186,7 @@ public sealed class CallsTests(ServerFixture fixture) : AppTest(fixture)
     {
         Assert.Equal(0, peer.Rejected);
         var index = Enumerable.Range(0, mic.Length / FrameBytes).ToDictionary(i => Convert.ToBase64String(mic, i * FrameBytes, FrameBytes));
-        var frames = peer.Heard.OrderBy(f => f.Key).Select(f => index.GetValueOrDefault(Convert.ToBase64String(f.Value), -1)).ToList();
+        var frames = peer.Heard.ToArray().OrderBy(f => f.Key).Select(f => index.GetValueOrDefault(Convert.ToBase64String(f.Value), -1)).ToList();
         Assert.DoesNotContain(-1, frames);
         Assert.All(frames.Zip(frames.Skip(1)), f => Assert.True(f.First < f.Second));
     }

@@ -24,7 +24,7 @@ public class DeviceInfoProvider : IDeviceInfoProvider
             IpAddress = GetIpAddress(),
             DeviceId = deviceId,
             DeviceName = string.IsNullOrWhiteSpace(device.Name) ? device.Model : device.Name,
-            Port = int.Parse(GetResourceValue("TcpPort", "5081"))
+            Port = int.Parse(DeviceAgentService.GetResourceValue("TcpPort", "5081"))
         };
     }
 
@@ -36,23 +36,5 @@ public class DeviceInfoProvider : IDeviceInfoProvider
             .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
 
         return address?.ToString() ?? "127.0.0.1";
-    }
-
-    private static string GetResourceValue(string key, string fallback)
-    {
-        try
-        {
-            if (Application.Current?.Resources?.TryGetValue(key, out var value) == true &&
-                value is string configured &&
-                !string.IsNullOrWhiteSpace(configured))
-            {
-                return configured;
-            }
-        }
-        catch
-        {
-        }
-
-        return fallback;
     }
 }

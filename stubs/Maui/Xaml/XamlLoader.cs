@@ -391,7 +391,6 @@ public static class XamlLoader
                 }
                 return binding;
             case "StaticResource":
-            case "DynamicResource":
                 var key = Positional() as string ?? args.FirstOrDefault(a => a.Key == "Key").Value;
                 return key != null && FindResource(key, parents, out var resource) ? resource! : Unsupported(el, ctx, $"no resource '{key}'");
             case "Type":
@@ -405,13 +404,6 @@ public static class XamlLoader
                     : typeof(Element).IsAssignableFrom(ancestor) ? RelativeBindingSourceMode.FindAncestor : RelativeBindingSourceMode.FindAncestorBindingContext;
                 var level = args.FirstOrDefault(a => a.Key == "AncestorLevel").Value is { } lv ? int.Parse(lv, Invariant) : 1;
                 return mode == RelativeBindingSourceMode.Self ? RelativeBindingSource.Self : new RelativeBindingSource(mode, ancestor, level);
-            case "Null":
-                return null!;
-            case "Static":
-                var member = Positional() as string ?? "";
-                var owner = ResolveTypeName(member[..Math.Max(0, member.LastIndexOf('.'))], el);
-                var name2 = member[(member.LastIndexOf('.') + 1)..];
-                return (owner?.GetField(name2)?.GetValue(null) ?? owner?.GetProperty(name2)?.GetValue(null)) ?? Skip;
             default:
                 return Skip;
         }
