@@ -19,6 +19,7 @@ public sealed class Phone
         DeviceHost.MicrophoneFile = microphoneFile is null ? null : Path.GetFullPath(microphoneFile);
         DeviceHost.SpeakerFile = speakerFile is null ? null : Path.GetFullPath(speakerFile);
         DeviceHost.UiContext = _ui;
+        _ = HttpWatch.InFlight; // listens to the app's HTTP requests from here on
         DeviceHost.Shown += text => { lock (_events) _events.Add(text); };
     }
 

@@ -1,5 +1,6 @@
 // Stand-in for the phone (stubs/Device): the device's UI thread, one queue of posted work.
 using System.Collections.Concurrent;
+using System.Diagnostics;
 
 namespace Obrilia.Device;
 
@@ -43,13 +44,15 @@ public sealed class UiLoop : SynchronizationContext
 
     public override SynchronizationContext CreateCopy() => this;
 
-    // Waits until the UI thread has had nothing to do for quietMs (or maxMs has passed).
+    // Waits until the UI thread has had nothing to do, and the app no HTTP request under way, for quietMs (or maxMs has passed).
     public void Settle(int quietMs = 400, int maxMs = 8000)
     {
         var start = Environment.TickCount64;
         while (Environment.TickCount64 - start < maxMs)
         {
-            if (_queue.Count == 0 && Volatile.Read(ref _busy) == 0 && Environment.TickCount64 - Interlocked.Read(ref _lastWork) >= quietMs)
+            if (HttpWatch.InFlight > 0)
+                Interlocked.Exchange(ref _lastWork, Environment.TickCount64);
+            else if (_queue.Count == 0 && Volatile.Read(ref _busy) == 0 && Environment.TickCount64 - Interlocked.Read(ref _lastWork) >= quietMs)
                 return;
             Thread.Sleep(25);
         }
@@ -70,4 +73,34 @@ public sealed class UiLoop : SynchronizationContext
             }
         }
     }
+}
+
+// Counts the HTTP requests under way in this process (HttpClient's diagnostic events).
+sealed class HttpWatch : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object?>>
+{
+    static readonly ConcurrentDictionary<Activity, byte> UnderWay = new();
+
+    static HttpWatch() => DiagnosticListener.AllListeners.Subscribe(new HttpWatch());
+
+    public static int InFlight => UnderWay.Count;
+
+    public void OnNext(DiagnosticListener listener)
+    {
+        if (listener.Name == "HttpHandlerDiagnosticListener")
+            listener.Subscribe(this);
+    }
+
+    public void OnNext(KeyValuePair<string, object?> e)
+    {
+        if (Activity.Current is not { } request)
+            return;
+        if (e.Key == "System.Net.Http.HttpRequestOut.Start")
+            UnderWay.TryAdd(request, 0);
+        else if (e.Key == "System.Net.Http.HttpRequestOut.Stop")
+            UnderWay.TryRemove(request, out _);
+    }
+
+    public void OnCompleted() { }
+
+    public void OnError(Exception error) { }
 }

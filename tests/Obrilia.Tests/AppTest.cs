@@ -50,7 +50,7 @@ public abstract class AppTest : IDisposable
                     if (dictionary[key] is string value)
                         dictionary[key] = key == "TcpPort" ? Server.TcpPort.ToString() : value.Replace(":5080", $":{Server.HttpPort}");
         });
-        return Screen = Phone.Run("wait 1600");
+        return WaitFor("=== LoginPage");
     }
 
     // Leaving the app (its process dies) and starting it again on the same data folder.
