@@ -97,8 +97,7 @@ public partial class RoomPage : ContentPage
         if (roomId != _roomId)
             return;
 
-        AddItem(MapMessage(message));
-        // Seen while the room is open: reload, which also marks it read
+        // Seen while the room is open: reload, which shows it and marks the room read
         _ = LoadRoomAsync();
     }
 
