@@ -178,7 +178,7 @@ public partial class AccountPage : ContentPage
         }
     }
 
-    private static JsonElement SelectUserRoot(JsonElement root)
+    internal static JsonElement SelectUserRoot(JsonElement root)
     {
         if (root.ValueKind != JsonValueKind.Object)
         {

@@ -11,24 +11,7 @@ public partial class CallPage
         return value?.Trim() ?? string.Empty;
     }
 
-    static JsonElement SelectUserRoot(JsonElement root)
-    {
-        if (root.ValueKind != JsonValueKind.Object)
-            return root;
-
-        if (root.TryGetProperty("user", out var direct) && direct.ValueKind == JsonValueKind.Object)
-            return direct;
-
-        if (root.TryGetProperty("data", out var data) && data.ValueKind == JsonValueKind.Object)
-        {
-            if (data.TryGetProperty("user", out var nestedUser) && nestedUser.ValueKind == JsonValueKind.Object)
-                return nestedUser;
-
-            return data;
-        }
-
-        return root;
-    }
+    static JsonElement SelectUserRoot(JsonElement root) => AccountPage.SelectUserRoot(root);
 
     static JsonElement SelectCallLogsRoot(JsonElement root)
     {
