@@ -7,10 +7,10 @@ public sealed class StartTests(ServerFixture fixture) : AppTest(fixture)
     {
         var data = Path.Combine(Path.GetTempPath(), "obrilia-test-" + Guid.NewGuid().ToString("N"));
         Phone = new Device.Phone(data);
-        Assert.Contains("=== WelcomePage", Phone.Start());
+        Screen = Phone.Start();
+        Assert.Contains("=== WelcomePage", Screen);
 
-        var screen = Run("wait 1600");
-        Assert.Contains("=== LoginPage", screen);
+        var screen = WaitFor("=== LoginPage");
         Assert.Contains("EmailEntry: [] (Email)", screen);
         Assert.Contains("PasswordEntry: [] (Password)", screen);
         Phone.OnUi(() => Assert.IsType<AppShell>(Microsoft.Maui.Controls.Application.Current!.Windows[0].Page));
