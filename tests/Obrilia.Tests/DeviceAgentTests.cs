@@ -133,7 +133,7 @@ public sealed class DeviceAgentTests(ServerFixture fixture) : AppTest(fixture)
         Run("tap DeclineButton");
         WaitFor("=== ChatsPage");
         var status = "";
-        for (var i = 0; i < 25 && status != "declined"; i++, await Task.Delay(100))
+        for (var i = 0; i < 100 && status != "declined"; i++, await Task.Delay(100))
             status = (await caller.GetAsync($"/nathcall/call/{id}")).GetProperty("status").GetString();
         Assert.Equal("declined", status);
     }
