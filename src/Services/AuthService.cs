@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
+using Obrilia.Views;
 
 namespace Obrilia.Services
 {
@@ -43,7 +44,7 @@ namespace Obrilia.Services
 
         public async Task<(bool success, string message, bool requiresTwoFactor, int userId)> LoginAsync(string email, string password)
         {
-            var endpoint = GetResourceEndpoint("LoginEndpoint", "https://api-routes.example/login/");
+            var endpoint = AccountPage.GetResourceEndpoint("LoginEndpoint", "https://api-routes.example/login/");
             var response = await _http.PostAsJsonAsync(endpoint, new { email, password });
             var body = await response.Content.ReadAsStringAsync();
 
@@ -68,7 +69,7 @@ namespace Obrilia.Services
 
         public async Task<bool> RegisterAsync(object payload)
         {
-            var endpoint = GetResourceEndpoint("RegisterEndpoint", "https://api-routes.example/register/");
+            var endpoint = AccountPage.GetResourceEndpoint("RegisterEndpoint", "https://api-routes.example/register/");
             using var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
             var response = await _http.PostAsync(endpoint, content);
             return response.IsSuccessStatusCode;
@@ -124,7 +125,7 @@ namespace Obrilia.Services
 
         public async Task<UserInfo?> RefreshCurrentUserAsync()
         {
-            var endpoint = GetResourceEndpoint("CurrentUserEndpoint", "https://api-routes.example/user/");
+            var endpoint = AccountPage.GetResourceEndpoint("CurrentUserEndpoint", "https://api-routes.example/user/");
             var response = await CreateHttpClientWithAutoRefresh().GetAsync(endpoint);
             if (!response.IsSuccessStatusCode)
                 return null;
@@ -154,7 +155,7 @@ namespace Obrilia.Services
 
         public async Task<TwoFactorVerifyResult> Verify2FATokenAsync(string token)
         {
-            var endpoint = GetResourceEndpoint("TwoFactorVerifyEndpoint", "https://api-routes.example/2fa/verify/");
+            var endpoint = AccountPage.GetResourceEndpoint("TwoFactorVerifyEndpoint", "https://api-routes.example/2fa/verify/");
             var response = await _http.PostAsJsonAsync(endpoint, new { user_id = _pre2FAUserId, token });
             var body = await response.Content.ReadAsStringAsync();
 
@@ -178,7 +179,7 @@ namespace Obrilia.Services
 
         public async Task<TwoFactorSetupResult> Get2FASetupAsync()
         {
-            var endpoint = GetResourceEndpoint("TwoFactorSetupEndpoint", "https://api-routes.example/2fa/setup/");
+            var endpoint = AccountPage.GetResourceEndpoint("TwoFactorSetupEndpoint", "https://api-routes.example/2fa/setup/");
             var response = await CreateHttpClientWithAutoRefresh().GetAsync(endpoint);
             if (!response.IsSuccessStatusCode)
                 return new TwoFactorSetupResult();
@@ -193,7 +194,7 @@ namespace Obrilia.Services
 
         public async Task<TwoFactorEnableResult> Enable2FAAsync(string code, string secret)
         {
-            var endpoint = GetResourceEndpoint("TwoFactorEnableEndpoint", "https://api-routes.example/2fa/enable/");
+            var endpoint = AccountPage.GetResourceEndpoint("TwoFactorEnableEndpoint", "https://api-routes.example/2fa/enable/");
             var response = await CreateHttpClientWithAutoRefresh().PostAsJsonAsync(endpoint, new { code, secret });
             if (response.IsSuccessStatusCode)
                 return new TwoFactorEnableResult { Success = true };
@@ -209,7 +210,7 @@ namespace Obrilia.Services
 
             try
             {
-                var endpoint = GetResourceEndpoint("TokenRefreshEndpoint", "https://api-routes.example/token/refresh/");
+                var endpoint = AccountPage.GetResourceEndpoint("TokenRefreshEndpoint", "https://api-routes.example/token/refresh/");
                 var response = await _http.PostAsJsonAsync(endpoint, new { refresh });
                 if (!response.IsSuccessStatusCode)
                     return null;
@@ -266,24 +267,6 @@ namespace Obrilia.Services
             }
 
             return null;
-        }
-
-        internal static string GetResourceEndpoint(string key, string fallback)
-        {
-            try
-            {
-                if (Application.Current?.Resources?.TryGetValue(key, out var value) == true &&
-                    value is string endpoint &&
-                    !string.IsNullOrWhiteSpace(endpoint))
-                {
-                    return endpoint.EndsWith('/') ? endpoint : $"{endpoint}/";
-                }
-            }
-            catch
-            {
-            }
-
-            return fallback;
         }
 
         private sealed class AutoRefreshHandler : DelegatingHandler

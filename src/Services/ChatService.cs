@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
 using Obrilia.Models;
+using Obrilia.Views;
 
 namespace Obrilia.Services
 {
@@ -46,19 +47,19 @@ namespace Obrilia.Services
 
         public Task<Message?> SendMessageAsync(string roomId, string content)
         {
-            var endpoint = AuthService.GetResourceEndpoint("MessagesEndpoint", "https://api-routes.example/messages/");
+            var endpoint = AccountPage.GetResourceEndpoint("MessagesEndpoint", "https://api-routes.example/messages/");
             return SendAsync<Message>(HttpMethod.Post, endpoint, JsonContent.Create(new { chat_room = int.Parse(roomId), content }));
         }
 
         public Task<ApiImageItem?> UploadImageAsync(string roomId, FileResult file)
         {
-            var endpoint = AuthService.GetResourceEndpoint("ImagesEndpoint", "https://api-routes.example/images/");
+            var endpoint = AccountPage.GetResourceEndpoint("ImagesEndpoint", "https://api-routes.example/images/");
             return UploadAsync<ApiImageItem>(endpoint, roomId, file);
         }
 
         public Task<ApiAttachmentItem?> UploadAttachmentAsync(string roomId, FileResult file)
         {
-            var endpoint = AuthService.GetResourceEndpoint("AttachmentsEndpoint", "https://api-routes.example/attachments/");
+            var endpoint = AccountPage.GetResourceEndpoint("AttachmentsEndpoint", "https://api-routes.example/attachments/");
             return UploadAsync<ApiAttachmentItem>(endpoint, roomId, file);
         }
 
@@ -109,6 +110,6 @@ namespace Obrilia.Services
             return request;
         }
 
-        private static string ChatsEndpoint => AuthService.GetResourceEndpoint("ChatsEndpoint", "https://api-routes.example/chats/");
+        private static string ChatsEndpoint => AccountPage.GetResourceEndpoint("ChatsEndpoint", "https://api-routes.example/chats/");
     }
 }

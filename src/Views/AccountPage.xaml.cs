@@ -517,7 +517,7 @@ public partial class AccountPage : ContentPage
         return raw.IndexOf("Logged out successfully", StringComparison.OrdinalIgnoreCase) >= 0;
     }
 
-    private static string GetResourceEndpoint(string key, string fallback)
+    internal static string GetResourceEndpoint(string key, string fallback)
     {
         try
         {
