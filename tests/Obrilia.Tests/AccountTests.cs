@@ -234,8 +234,6 @@ public sealed class AccountTests(ServerFixture fixture) : AppTest(fixture)
         return secret;
     }
 
-    static string? Secure(string key) => SecureStorage.GetAsync(key).Result;
-
     // Points one of the app's settings elsewhere; gives back the value it had.
     string Setting(string key, string value)
     {

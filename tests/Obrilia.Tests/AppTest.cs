@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Maui.Storage;
 using Microsoft.Maui.Stubs;
 using Obrilia.Device;
 using Obrilia.Server;
@@ -78,10 +79,14 @@ public abstract class AppTest : IDisposable
         return Screen;
     }
 
+    protected string TapLogIn(Api user) => Run($"type EmailEntry {user.Email}", $"type PasswordEntry {user.Password}", "tap LoginButton");
+
+    protected static string? Secure(string key) => SecureStorage.GetAsync(key).Result;
+
     // Logs the user in on the phone and waits for the chats (device registered, agent ready).
     protected string LogIn(Api user)
     {
-        Run($"type EmailEntry {user.Email}", $"type PasswordEntry {user.Password}", "tap LoginButton");
+        TapLogIn(user);
         WaitFor("Allow background running");
         Run("answer Continue");
         return WaitFor("=== ChatsPage");

@@ -20,10 +20,6 @@ public sealed class DeviceAgentTests(ServerFixture fixture) : AppTest(fixture)
         return seen.ToString();
     }
 
-    static string? Stored(string key) => SecureStorage.GetAsync(key).Result;
-
-    string TapLogIn(Api user) => Run($"type EmailEntry {user.Email}", $"type PasswordEntry {user.Password}", "tap LoginButton");
-
     [Fact]
     public async Task Log_in_registers_the_device_asks_for_background_running_and_opens_the_chats_once_the_agent_is_ready()
     {
@@ -43,8 +39,8 @@ public sealed class DeviceAgentTests(ServerFixture fixture) : AppTest(fixture)
         Assert.Contains("[notification] Obrilia realtime active", Screen);
 
         // The key the server answered is kept, and the agent's hello with it got the ready that opened the chats.
-        Assert.False(string.IsNullOrEmpty(Stored("device_api_key")));
-        Assert.False(string.IsNullOrEmpty(Stored("device_id")));
+        Assert.False(string.IsNullOrEmpty(Secure("device_api_key")));
+        Assert.False(string.IsNullOrEmpty(Secure("device_id")));
         Phone.OnUi(() => Assert.True(App.DeviceRegistrationSucceeded && App.DeviceAgent != null));
     }
 
@@ -63,7 +59,7 @@ public sealed class DeviceAgentTests(ServerFixture fixture) : AppTest(fixture)
         WaitFor("[alert] Device registration failed");
         Assert.Contains("StatusLabel: Registration failed: ", Screen);
         Assert.Contains("[Retry] [Cancel]", Screen);
-        Assert.False(string.IsNullOrEmpty(Stored("access_token")));
+        Assert.False(string.IsNullOrEmpty(Secure("access_token")));
 
         // Retry registers again: it fails again and asks again.
         Run("answer Retry");
@@ -73,10 +69,10 @@ public sealed class DeviceAgentTests(ServerFixture fixture) : AppTest(fixture)
         Run("answer Cancel");
         WaitFor("=== LoginPage");
         Assert.Contains("EmailEntry: [] (Email)", Screen);
-        Assert.Null(Stored("device_api_key"));
-        Assert.Null(Stored("device_id"));
-        Assert.Null(Stored("access_token"));
-        Assert.Null(Stored("refresh_token"));
+        Assert.Null(Secure("device_api_key"));
+        Assert.Null(Secure("device_id"));
+        Assert.Null(Secure("access_token"));
+        Assert.Null(Secure("refresh_token"));
         Assert.Equal("", Preferences.Get("user", ""));
         Phone.OnUi(() => Assert.Null(App.DeviceAgent));
     }
@@ -87,14 +83,14 @@ public sealed class DeviceAgentTests(ServerFixture fixture) : AppTest(fixture)
         var me = await Api.RegisterAsync(Server, NewName("agent"));
         StartPhone();
         LogIn(me);
-        var key = Stored("device_api_key");
+        var key = Secure("device_api_key");
 
         Assert.Contains("=== LoginPage", RestartPhone());
         TapLogIn(me);
         var seen = Until("=== ChatsPage");
         Assert.DoesNotContain("Registering device", seen);
         Assert.DoesNotContain("[alert]", seen);
-        Assert.Equal(key, Stored("device_api_key"));
+        Assert.Equal(key, Secure("device_api_key"));
     }
 
     [Fact]
