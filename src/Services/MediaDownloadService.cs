@@ -93,6 +93,7 @@ namespace Obrilia.Services
                         {
                             var buffer = new byte[8192];
                             long totalRead = 0;
+                            var startedAt = DateTime.Now;
                             int bytesRead;
 
                             while ((bytesRead = await contentStream.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
@@ -110,7 +111,8 @@ namespace Obrilia.Services
                                         BytesDownloaded = totalRead,
                                         TotalBytes = totalBytes,
                                         ProgressPercent = progressPercent,
-                                        IsImage = isImage
+                                        IsImage = isImage,
+                                        StartedAt = startedAt
                                     });
                                 }
                             }
@@ -279,7 +281,7 @@ namespace Obrilia.Services
         {
             var invalid = Path.GetInvalidFileNameChars();
             var sanitized = new string(fileName.Select(c => invalid.Contains(c) ? '_' : c).ToArray());
-            return $"{Guid.NewGuid():N}_{sanitized}";
+            return sanitized;
         }
     }
 
@@ -293,6 +295,7 @@ namespace Obrilia.Services
         public long TotalBytes { get; set; }
         public double ProgressPercent { get; set; }
         public bool IsImage { get; set; }
+        public DateTime StartedAt { get; set; }
 
         public string FormattedProgress => $"{MediaDownloadService.FormatFileSize(BytesDownloaded)} / {MediaDownloadService.FormatFileSize(TotalBytes)}";
         public string EstimatedTimeRemaining
@@ -302,7 +305,7 @@ namespace Obrilia.Services
                 if (BytesDownloaded == 0 || TotalBytes == 0)
                     return "Calculating...";
 
-                var speed = BytesDownloaded / (DateTime.Now.Subtract(DateTime.Now).TotalSeconds + 0.001);
+                var speed = BytesDownloaded / (DateTime.Now.Subtract(StartedAt).TotalSeconds + 0.001);
                 var remaining = (TotalBytes - BytesDownloaded) / speed;
 
                 if (remaining < 60)

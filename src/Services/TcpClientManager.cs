@@ -61,6 +61,7 @@ namespace Obrilia.Services
 
                     while (!ct.IsCancellationRequested)
                     {
+                        CancellationTokenSource heartbeatCts = null;
                         try
                         {
                             _client = new TcpClient();
@@ -79,9 +80,10 @@ namespace Obrilia.Services
                                 await _stream.FlushAsync(ct).ConfigureAwait(false);
                             }
 
-                            // start heartbeat loop in background
+                            // start this connection's heartbeat loop in background (stopped when the connection ends)
                             // use Task.Run so it starts immediately regardless of loop state
-                            Task.Run(() => HeartbeatLoop(ct), ct);
+                            heartbeatCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                            Task.Run(() => HeartbeatLoop(heartbeatCts.Token), ct);
 
                             // mark connected and notify any waiter
                             connectedTcs.TrySetResult(true);
@@ -129,6 +131,8 @@ namespace Obrilia.Services
                         }
                         finally
                         {
+                            heartbeatCts?.Cancel();
+                            heartbeatCts?.Dispose();
                             DisposeClient();
                         }
 

@@ -100,7 +100,7 @@ public class TimezoneService
         var utcOffset = timeZoneInfo.GetUtcOffset(now);
         var name = isDaylightSavingTime ? timeZoneInfo.DaylightName : timeZoneInfo.StandardName;
         
-        return $"{name} (UTC{utcOffset:hh\\:mm})";
+        return $"{name} (UTC{(utcOffset < TimeSpan.Zero ? "-" : "")}{utcOffset:hh\\:mm})";
     }
 }
 

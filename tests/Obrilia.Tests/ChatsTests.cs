@@ -3,6 +3,7 @@ using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Stubs;
+using Obrilia.Services;
 using Obrilia.Views.Shared;
 
 namespace Obrilia.Tests;
@@ -186,6 +187,9 @@ public sealed class ChatsTests(ServerFixture fixture) : AppTest(fixture)
         var opened = Regex.Match(Screen, @"\[device\] file opened: (.*notes\.txt)");
         Assert.True(opened.Success, Screen);
         Assert.Equal(data, File.ReadAllBytes(opened.Groups[1].Value));
+        var media = new MediaDownloadService();
+        Assert.True(media.FileExists("notes.txt", isImage: false));
+        Assert.Equal(opened.Groups[1].Value, media.GetLocalFilePath("notes.txt", isImage: false));
 
         // A URL lives 2 s: the page asks for a fresh one, and says what the server answered when it gets none
         Run("wait 2100", "tap [file] notes.txt");

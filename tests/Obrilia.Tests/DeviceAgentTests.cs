@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Maui.Storage;
@@ -163,7 +164,7 @@ public sealed class DeviceAgentTests(ServerFixture fixture) : AppTest(fixture)
 public sealed class RealtimeConnectionTests
 {
     [Fact]
-    public async Task A_dropped_connection_is_reopened_with_the_hello_and_an_unreadable_line_does_not_end_it()
+    public async Task A_dropped_connection_is_reopened_with_the_hello_and_its_own_heartbeat_and_an_unreadable_line_does_not_end_it()
     {
         using var server = new TcpListener(IPAddress.Loopback, 0);
         server.Start();
@@ -176,6 +177,7 @@ public sealed class RealtimeConnectionTests
             return Task.CompletedTask;
         };
         const string hello = "{\"type\":\"hello\",\"api_key\":\"k\"}";
+        typeof(TcpClientManager).GetField("_heartbeatInterval", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(tcp, TimeSpan.FromSeconds(1));
         _ = tcp.StartAsync(hello);
 
         using var cts = new CancellationTokenSource(10000);
@@ -192,5 +194,11 @@ public sealed class RealtimeConnectionTests
         var again = new StreamReader(second.GetStream());
         Assert.Equal(hello, await again.ReadLineAsync(cts.Token));
         Assert.Equal(["{\"type\":\"ready\"}"], received);
+
+        // A ping a second: at most 4 in 3.5 s, as the dropped connection's heartbeat has stopped.
+        var pings = 0;
+        using var window = new CancellationTokenSource(3500);
+        try { while (await again.ReadLineAsync(window.Token) == "{\"type\":\"ping\"}") pings++; } catch (OperationCanceledException) { }
+        Assert.InRange(pings, 1, 4);
     }
 }
