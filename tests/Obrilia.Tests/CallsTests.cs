@@ -119,6 +119,14 @@ public sealed class CallsTests(ServerFixture fixture) : AppTest(fixture)
         Run("answer OK");
         Assert.Contains("=== CallPage", Screen);
         Assert.Equal("ended", (await b.GetAsync($"/nathcall/call/{id2}")).GetProperty("status").GetString());
+
+        // Ended while it rings: the page stops asking, so a later decline shows nothing.
+        Run("tap StartCallButton");
+        var (id3, _) = await IncomingAsync(ring, a);
+        Run("tap EndCallButton");
+        ring.Send(new { type = "call_response", call_id = id3, response = "decline" });
+        Assert.DoesNotContain("[alert]", Run("wait 2500"));
+        Assert.Contains("=== CallPage", Screen);
     }
 
     [Fact]

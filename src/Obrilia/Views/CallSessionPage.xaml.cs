@@ -113,6 +113,10 @@ public partial class CallSessionPage : ContentPage
 
         for (var attempt = 0; attempt < maxAttempts; attempt++)
         {
+            // The call was ended here and the page closed: stop asking
+            if (!Navigation.NavigationStack.Contains(this))
+                return;
+
             try
             {
                 var accessToken = await _auth.GetOrRefreshAccessTokenAsync();

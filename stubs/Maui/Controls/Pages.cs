@@ -79,14 +79,15 @@ namespace Microsoft.Maui.Controls
         public async Task<bool> DisplayAlertAsync(string title, string message, string accept, string cancel)
             => await DeviceHost.AlertAsync(title, message, accept, cancel) == accept;
 
-        /// <summary>The navigation of this page: the stack of its NavigationPage or Shell (a page on its own: push unsupported, as on Android).</summary>
+        /// <summary>The navigation of this page: the stack of its NavigationPage or Shell (a page on its own: push unsupported, as on Android;
+        /// a page taken off its stack, or not yet on one: an empty stack).</summary>
         internal INavigation PageNavigation
         {
             get
             {
                 for (Element? e = this is IPageStack ? this : Parent; e != null; e = e.Parent)
                     if (e is IPageStack stack) return new NavigationProxy(stack, this);
-                return new NavigationProxy(null, this);
+                return Parent == null ? NavigationProxy.Empty : new NavigationProxy(null, this);
             }
         }
     }
