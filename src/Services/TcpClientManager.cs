@@ -83,7 +83,8 @@ namespace Obrilia.Services
                             // start this connection's heartbeat loop in background (stopped when the connection ends)
                             // use Task.Run so it starts immediately regardless of loop state
                             heartbeatCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                            Task.Run(() => HeartbeatLoop(heartbeatCts.Token), ct);
+                            var heartbeatToken = heartbeatCts.Token;
+                            Task.Run(() => HeartbeatLoop(heartbeatToken), ct);
 
                             // mark connected and notify any waiter
                             connectedTcs.TrySetResult(true);
