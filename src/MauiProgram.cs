@@ -30,7 +30,7 @@ public static class MauiProgram
             return new ChatService(http, auth);
         });
 
-        // ✅ Voice call services
+        // Voice call services
         builder.Services.AddSingleton<CallCryptoService>();
         builder.Services.AddSingleton<ICallAudioDevice, AndroidCallAudioDevice>();
         builder.Services.AddTransient<CallMediaSessionService>();

@@ -137,7 +137,7 @@ public class ChatItem
         public int ChatRoom { get; set; }
 
         [JsonPropertyName("image_url")]
-        public string? AttachmentUrl { get; set; }
+        public string? ImageUrl { get; set; }
 
         [JsonPropertyName("received_by_count")]
         public int ReceivedByCount { get; set; }

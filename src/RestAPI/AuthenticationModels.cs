@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-public class RootObject {
+public class LoginResponse {
     public string access { get; set; }
     public string refresh { get; set; }
     public int? lifetime { get; set; }

@@ -247,10 +247,10 @@ namespace Obrilia.Services
                 var endpoint = isImage ? "https://api-routes.example/images/" : "https://api-routes.example/attachments/";
                 if (Application.Current?.Resources?.TryGetValue(isImage ? "ImagesEndpoint" : "AttachmentsEndpoint", out var configured) == true && configured is string configuredEndpoint)
                     endpoint = configuredEndpoint;
-                var query = $"{endpoint}?id={mediaId}";
+                var requestUrl = $"{endpoint}?id={mediaId}";
 
                 var http = _auth.CreateHttpClientWithAutoRefresh();
-                using (var resp = await http.GetAsync(query))
+                using (var resp = await http.GetAsync(requestUrl))
                 {
                     if (!resp.IsSuccessStatusCode)
                         return null;

@@ -324,10 +324,10 @@ public partial class AccountPage : ContentPage
                 return;
             }
 
-            // 3) Remove user session data first
+            // Remove user session data first
             await _auth.LogoutAsync();
 
-            // 4) Clear device runtime state
+            // Clear device runtime state
             if (App.DeviceAgent != null)
             {
                 try { await App.DeviceAgent.ClearLocalStorageAsync(); } catch { }
@@ -335,14 +335,14 @@ public partial class AccountPage : ContentPage
                 App.DeviceAgent = null;
             }
 
-            // 5) Remove persisted device key
+            // Remove persisted device key
             try
             {
                 SecureStorage.Remove("device_api_key");
             }
             catch { }
 
-            // 6) Return to login
+            // Return to login
             await NavigateToLoginAsync();
         }
         finally

@@ -4,7 +4,7 @@ using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 namespace Obrilia.Views;
 public partial class CallPage:ContentPage{
-private static object LoadDataTemplate()
+private static object CreateContactCard()
 {
     var card = new Border
     {

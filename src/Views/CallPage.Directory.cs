@@ -150,7 +150,7 @@ public partial class CallPage
 public class CallContact
 {
     public string Nathlink { get; set; } = string.Empty;
-    public List<string>? Handles { get; set; }
+    public List<string>? RoomNames { get; set; }
     public int SharedRooms { get; set; }
     public string RecentRoomText { get; set; } = "None";
     public DateTime? LastActivity { get; set; }
@@ -200,7 +200,7 @@ public class ContactAccumulator
         return new CallContact
         {
             Nathlink = _handle,
-            Handles = RoomNames.ToList(),
+            RoomNames = RoomNames.ToList(),
             SharedRooms = SharedRooms,
             RecentRoomText = string.IsNullOrWhiteSpace(RecentRoom) ? RoomNames.FirstOrDefault() ?? "None" : RecentRoom,
             LastActivity = LastActivity

@@ -66,7 +66,7 @@ public partial class CallPage : ContentPage
 
         var filtered = Contacts.Where(c => 
             c.Nathlink.Contains(searchText, StringComparison.OrdinalIgnoreCase) ||
-            (c.Handles?.Any(h => h.Contains(searchText, StringComparison.OrdinalIgnoreCase)) ?? false)
+            (c.RoomNames?.Any(h => h.Contains(searchText, StringComparison.OrdinalIgnoreCase)) ?? false)
         ).ToList();
 
         FilteredContacts.Clear();
@@ -80,8 +80,8 @@ public partial class CallPage : ContentPage
         {
             _selectedContact = contact;
             SelectedContactLabel.Text = $"Selected: {contact.Nathlink}";
-            SharedRoomsLabel.Text = $"Shared rooms: {contact.Handles?.Count ?? 0}";
-            RecentRoomLabel.Text = $"Recent room: {contact.Handles?.FirstOrDefault() ?? "None"}";
+            SharedRoomsLabel.Text = $"Shared rooms: {contact.RoomNames?.Count ?? 0}";
+            RecentRoomLabel.Text = $"Recent room: {contact.RoomNames?.FirstOrDefault() ?? "None"}";
             LastActiveLabel.Text = contact.LastActivity.HasValue
                 ? $"Last activity: {contact.LastActivity:yyyy-MM-dd HH:mm}"
                 : "Last activity: Unknown";
@@ -469,12 +469,12 @@ public partial class CallPage : ContentPage
     {
         try
         {
-            var stored = await _auth.RefreshCurrentUserAsync() ?? await _auth.GetCurrentUserAsync();
-            if (stored is not null)
+            var user = await _auth.RefreshCurrentUserAsync() ?? await _auth.GetCurrentUserAsync();
+            if (user is not null)
             {
-                AddMyHandle(stored.nathlink);
-                AddMyHandle(stored.username);
-                AddMyHandle(stored.email);
+                AddMyHandle(user.nathlink);
+                AddMyHandle(user.username);
+                AddMyHandle(user.email);
             }
         }
         catch

@@ -192,14 +192,14 @@ public partial class ChatsPage : ContentPage
     internal static ChatItem MapChat(Obrilia.Models.ApiChatItem apiItem, HashSet<string>? myHandles)
     {
         var orderedMessages = OrderMessages(apiItem.Messages);
-        var primaryMessage = PickLatestMessage(orderedMessages);
+        var latestMessage = PickLatestMessage(orderedMessages);
 
         return new ChatItem
         {
             Id = apiItem.Id,
             Name = ResolveDisplayName(apiItem, myHandles) ?? string.Empty,
-            LastMessage = primaryMessage != null ? MapMessage(primaryMessage, apiItem.Id) : null,
-            Timestamp = primaryMessage?.Timestamp ?? apiItem.CreatedAt ?? DateTime.UtcNow,
+            LastMessage = latestMessage != null ? MapMessage(latestMessage, apiItem.Id) : null,
+            Timestamp = latestMessage?.Timestamp ?? apiItem.CreatedAt ?? DateTime.UtcNow,
             AvatarUrl = ResolveAvatar(apiItem),
             RoomType = apiItem.RoomType ?? string.Empty,
             ParticipantCount = apiItem.ParticipantCount > 0 ? apiItem.ParticipantCount : apiItem.Participants?.Count ?? 0,

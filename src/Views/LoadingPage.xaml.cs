@@ -53,20 +53,20 @@ public partial class LoadingPage : ContentPage
 
             try
             {
-                var local = await deviceProvider.GetDeviceInfoAsync();
-                var info = new
+                var deviceInfo = await deviceProvider.GetDeviceInfoAsync();
+                var registration = new
                 {
-                    imei = local.Imei,
-                    ip_address = local.IpAddress,
-                    device_id_android = local.DeviceId,
-                    DeviceName = local.DeviceName,
-                    Port = local.Port
+                    imei = deviceInfo.Imei,
+                    ip_address = deviceInfo.IpAddress,
+                    device_id_android = deviceInfo.DeviceId,
+                    DeviceName = deviceInfo.DeviceName,
+                    Port = deviceInfo.Port
                 };
 
                 var auth = new AuthService(null);
                 var client = auth.CreateHttpClientWithAutoRefresh();
 
-                var json = JsonSerializer.Serialize(info);
+                var json = JsonSerializer.Serialize(registration);
                 using var content = new StringContent(json, Encoding.UTF8, "application/json");
                 var resp = await client.PostAsync(httpBase, content);
                 var body = await resp.Content.ReadAsStringAsync();
