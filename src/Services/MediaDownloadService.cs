@@ -182,10 +182,9 @@ namespace Obrilia.Services
                 if (!File.Exists(filePath))
                     return false;
 
-                var file = new Microsoft.Maui.Storage.ReadOnlyFile(filePath);
                 await Microsoft.Maui.ApplicationModel.Launcher.OpenAsync(new Microsoft.Maui.ApplicationModel.OpenFileRequest
                 {
-                    File = file
+                    File = new Microsoft.Maui.Storage.ReadOnlyFile(filePath)
                 });
 
                 return true;
@@ -213,8 +212,7 @@ namespace Obrilia.Services
                     if (!Directory.Exists(dir))
                         continue;
 
-                    var files = Directory.GetFiles(dir);
-                    foreach (var filePath in files)
+                    foreach (var filePath in Directory.GetFiles(dir))
                     {
                         var fileInfo = new FileInfo(filePath);
                         if (fileInfo.LastAccessTime < cutoffTime)
@@ -280,8 +278,7 @@ namespace Obrilia.Services
         private static string SanitizeFileName(string fileName)
         {
             var invalid = Path.GetInvalidFileNameChars();
-            var sanitized = new string(fileName.Select(c => invalid.Contains(c) ? '_' : c).ToArray());
-            return sanitized;
+            return new string(fileName.Select(c => invalid.Contains(c) ? '_' : c).ToArray());
         }
     }
 

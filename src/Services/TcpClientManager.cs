@@ -74,8 +74,7 @@ namespace Obrilia.Services
 
                             if (!string.IsNullOrWhiteSpace(initialMessage))
                             {
-                                var hello = (initialMessage + "\n");
-                                var helloBytes = Encoding.UTF8.GetBytes(hello);
+                                var helloBytes = Encoding.UTF8.GetBytes(initialMessage + "\n");
                                 await _stream.WriteAsync(helloBytes, 0, helloBytes.Length, ct).ConfigureAwait(false);
                                 await _stream.FlushAsync(ct).ConfigureAwait(false);
                             }

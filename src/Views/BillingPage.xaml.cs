@@ -74,8 +74,7 @@ public partial class BillingPage : ContentPage
         {
             if (sender is Button button && button.CommandParameter is LicenseItem license)
             {
-                var purchasePage = new LicensePurchasePage(license);
-                await Navigation.PushAsync(purchasePage);
+                await Navigation.PushAsync(new LicensePurchasePage(license));
             }
         }
         catch (Exception ex)

@@ -272,7 +272,7 @@ public partial class CallPage : ContentPage
         foreach (var chat in chats ?? Enumerable.Empty<ChatItem>())
         {
             var roomName = NormalizeHandle(chat.Name);
-            var lastActivity = chat.DisplayTimestamp != default ? (DateTime?)chat.DisplayTimestamp : (DateTime?)null;
+            var lastActivity = chat.DisplayTimestamp != default ? chat.DisplayTimestamp : (DateTime?)null;
             foreach (var participant in chat.Participants ?? new List<string>())
                 MergeContact(map, participant, roomName, lastActivity);
         }
@@ -373,7 +373,7 @@ public partial class CallPage : ContentPage
 
     void OnContactSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        var current = (e.CurrentSelection as IEnumerable<object>)?.OfType<CallContact>().FirstOrDefault();
+        var current = e.CurrentSelection?.OfType<CallContact>().FirstOrDefault();
 
         if (current is not null)
         {
@@ -407,7 +407,7 @@ public partial class CallPage : ContentPage
 
     void OnCallLogSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        var current = (e.CurrentSelection as IEnumerable<object>)?.OfType<CallLogEntry>().FirstOrDefault();
+        var current = e.CurrentSelection?.OfType<CallLogEntry>().FirstOrDefault();
         if (current is not null)
         {
             if (!string.Equals(current.Counterparty, "Unknown", StringComparison.OrdinalIgnoreCase))

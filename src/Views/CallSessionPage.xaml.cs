@@ -256,9 +256,7 @@ public partial class CallSessionPage : ContentPage
             callKey: CallKey,
             isIncomingCall: IsIncomingCall);
 
-        var started = await _mediaSession.StartAsync(options);
-
-        _mediaStarted = started;
+        _mediaStarted = await _mediaSession.StartAsync(options);
 
         if (_mediaStarted)
             UpdateCallStatus("Live media ready", includeCallId: false);

@@ -38,8 +38,7 @@ public partial class LicensePurchasePage : ContentPage
     {
         InitializeComponent();
         
-        var svc = App.Services?.GetService<AuthService>() ?? new AuthService(null);
-        _auth = svc;
+        _auth = App.Services?.GetService<AuthService>() ?? new AuthService(null);
         _selectedLicense = license;
         
         DisplayLicenseDetails();
@@ -174,7 +173,7 @@ public partial class LicensePurchasePage : ContentPage
                 paymentRequest.cvv = CVVEntry.Text?.Trim();
             }
 
-            var response = await http.PostAsJsonAsync($"{baseLicenseEndpoint}", paymentRequest);
+            var response = await http.PostAsJsonAsync(baseLicenseEndpoint, paymentRequest);
 
             var responseContent = await response.Content.ReadAsStringAsync();
             if (response.IsSuccessStatusCode)

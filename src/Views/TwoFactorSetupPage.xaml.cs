@@ -35,8 +35,7 @@ public partial class TwoFactorSetupPage : ContentPage
 
                 // Load the base64-encoded QR code image
                 byte[] imageData = Convert.FromBase64String(setupResult.QRCodeBase64);
-                ImageSource imageSource = ImageSource.FromStream(() => new MemoryStream(imageData));
-                QRCodeImage.Source = imageSource;
+                QRCodeImage.Source = ImageSource.FromStream(() => new MemoryStream(imageData));
             }
             else
             {
