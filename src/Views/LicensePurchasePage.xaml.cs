@@ -38,7 +38,8 @@ public partial class LicensePurchasePage : ContentPage
     {
         InitializeComponent();
         
-        _auth = App.Services?.GetService<AuthService>() ?? new AuthService(null);
+        var svc = App.Services?.GetService<AuthService>() ?? new AuthService(null);
+        _auth = svc;
         _selectedLicense = license;
         
         DisplayLicenseDetails();
@@ -173,7 +174,7 @@ public partial class LicensePurchasePage : ContentPage
                 paymentRequest.cvv = CVVEntry.Text?.Trim();
             }
 
-            var response = await http.PostAsJsonAsync(baseLicenseEndpoint, paymentRequest);
+            var response = await http.PostAsJsonAsync($"{baseLicenseEndpoint}", paymentRequest);
 
             var responseContent = await response.Content.ReadAsStringAsync();
             if (response.IsSuccessStatusCode)
