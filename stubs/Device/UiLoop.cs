@@ -44,7 +44,8 @@ public sealed class UiLoop : SynchronizationContext
 
     public override SynchronizationContext CreateCopy() => this;
 
-    // Waits until the UI thread has had nothing to do, and the app no HTTP request under way, for quietMs (or maxMs has passed).
+    // Waits until the UI thread has had nothing to do, and the app no HTTP request under way, for quietMs (or maxMs has passed);
+    // while the thread pool lags, work the app queued there (a request about to start) may not have run yet, so quiet counts again.
     public void Settle(int quietMs = 400, int maxMs = 8000)
     {
         var start = Environment.TickCount64;
@@ -53,7 +54,13 @@ public sealed class UiLoop : SynchronizationContext
             if (HttpWatch.InFlight > 0)
                 Interlocked.Exchange(ref _lastWork, Environment.TickCount64);
             else if (_queue.Count == 0 && Volatile.Read(ref _busy) == 0 && Environment.TickCount64 - Interlocked.Read(ref _lastWork) >= quietMs)
-                return;
+            {
+                var probe = new ManualResetEventSlim();
+                ThreadPool.QueueUserWorkItem(_ => probe.Set());
+                if (probe.Wait(100))
+                    return;
+                Interlocked.Exchange(ref _lastWork, Environment.TickCount64);
+            }
             Thread.Sleep(25);
         }
     }
