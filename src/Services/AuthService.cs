@@ -24,6 +24,7 @@ namespace Obrilia.Services
         private const string UserKey = "user";
 
         private readonly HttpClient _http;
+        private readonly AutoRefreshHandler _autoRefreshHandler;
         private int _pre2FAUserId;
 
         public static event EventHandler<UserInfo?>? UserChanged;
@@ -31,6 +32,7 @@ namespace Obrilia.Services
         public AuthService(HttpClient? httpClient = null)
         {
             _http = httpClient ?? new HttpClient();
+            _autoRefreshHandler = new AutoRefreshHandler(this);
         }
 
         /// <summary>
@@ -107,11 +109,12 @@ namespace Obrilia.Services
         }
 
         /// <summary>
-        /// HttpClient that sends the bearer token and, on a 401, refreshes the token once and retries
+        /// HttpClient that sends the bearer token and, on a 401, refreshes the token once and retries;
+        /// every client shares this service's one handler and its connections
         /// </summary>
         public HttpClient CreateHttpClientWithAutoRefresh()
         {
-            return new HttpClient(new AutoRefreshHandler(this));
+            return new HttpClient(_autoRefreshHandler, disposeHandler: false);
         }
 
         public Task<UserInfo?> GetCurrentUserAsync()

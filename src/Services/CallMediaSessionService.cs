@@ -63,8 +63,17 @@ public sealed class CallMediaSessionService : IAsyncDisposable
         _socketClient.ControlReceived += OnControlReceivedAsync;
         _socketClient.StatusReceived += OnStatusReceivedAsync;
 
-        await _socketClient.ConnectAsync(BuildMediaUri(options.CallId, accessToken), _cts.Token);
-        await _audioDevice.StartAsync(OnAudioCapturedAsync, _cts.Token);
+        try
+        {
+            await _socketClient.ConnectAsync(BuildMediaUri(options.CallId, accessToken), _cts.Token);
+            await _audioDevice.StartAsync(OnAudioCapturedAsync, _cts.Token);
+        }
+        catch
+        {
+            // Release the socket client and token source before a retry replaces them.
+            await StopAsync(notifyRemote: false);
+            throw;
+        }
 
         _sendLoopTask = Task.Run(() => SendLoopAsync(_cts.Token), _cts.Token);
         _playbackLoopTask = Task.Run(() => PlaybackLoopAsync(_cts.Token), _cts.Token);

@@ -217,8 +217,15 @@ namespace Obrilia.Services
                         var fileInfo = new FileInfo(filePath);
                         if (fileInfo.LastAccessTime < cutoffTime)
                         {
-                            File.Delete(filePath);
-                            filesRemoved++;
+                            try
+                            {
+                                File.Delete(filePath);
+                                filesRemoved++;
+                            }
+                            catch
+                            {
+                                // Continue with the other files
+                            }
                         }
                     }
                 }

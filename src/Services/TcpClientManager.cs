@@ -24,6 +24,9 @@ namespace Obrilia.Services
         // guards start-up and the stream snapshot taken before sending
         private readonly object _sync = new object();
 
+        // one write at a time on the stream (heartbeat and callers share it)
+        private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
+
         // heartbeat interval to keep mobile network/NAT alive
         private readonly TimeSpan _heartbeatInterval = TimeSpan.FromSeconds(15);
 
@@ -49,6 +52,7 @@ namespace Obrilia.Services
                     return _runTask;
                 }
 
+                _cts?.Dispose();
                 _cts = CancellationTokenSource.CreateLinkedTokenSource(token);
                 var ct = _cts.Token;
 
@@ -148,6 +152,9 @@ namespace Obrilia.Services
                             break;
                         }
                     }
+
+                    // ended before any connection: the caller's wait ends too
+                    connectedTcs.TrySetCanceled();
                 });
 
                 return connectedTcs.Task;
@@ -198,6 +205,7 @@ namespace Obrilia.Services
             var data = Encoding.UTF8.GetBytes(text + "\n");
 
             // Do not hold the lock while awaiting socket I/O (can freeze UI and create send/receive deadlocks).
+            await _sendLock.WaitAsync(token).ConfigureAwait(false);
             try
             {
                 await streamSnapshot.WriteAsync(data, 0, data.Length, token).ConfigureAwait(false);
@@ -205,8 +213,17 @@ namespace Obrilia.Services
             }
             catch
             {
-                DisposeClient();
+                // only this stream's connection is dropped, not one the run loop has opened since
+                lock (_sync)
+                {
+                    if (_stream == streamSnapshot)
+                        DisposeClient();
+                }
                 throw;
+            }
+            finally
+            {
+                _sendLock.Release();
             }
         }
 
@@ -224,6 +241,7 @@ namespace Obrilia.Services
             try { _cts?.Cancel(); } catch { }
             try { _runTask?.Wait(TimeSpan.FromSeconds(2)); } catch { }
             DisposeClient();
+            _cts?.Dispose();
             _cts = null;
             _runTask = null;
         }

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
 using Microsoft.Maui.Storage;
 using Obrilia.Services;
@@ -200,6 +201,13 @@ public sealed class AccountTests(ServerFixture fixture) : AppTest(fixture)
         var access = Secure("access_token");
         Assert.NotEqual("stale", access);
         Assert.Equal(HttpStatusCode.OK, (await SendAsync(HttpMethod.Get, "/user/", null, access)).StatusCode);
+
+        // Its clients share one connection: refreshing again and again opens no new ones.
+        int Open() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.RemoteEndPoint.Port == Server.HttpPort && c.State == TcpState.Established);
+        var open = Open();
+        for (var i = 0; i < 5; i++)
+            Assert.NotNull(await auth.RefreshCurrentUserAsync());
+        Assert.InRange(Open(), 0, open + 1);
 
         // Expired by its lifetime: refreshed before it is used.
         await SecureStorage.SetAsync("access_token_expires", "0");

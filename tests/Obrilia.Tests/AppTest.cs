@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Sockets;
@@ -37,6 +38,16 @@ public abstract class AppTest : IDisposable
     protected AppTest(ServerFixture fixture) => Server = fixture.Server;
 
     protected static string NewName(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
+
+    // A loopback port nothing listens on.
+    public static int ClosedPort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
 
     protected string StartPhone(string? mic = null, string? speaker = null, string? data = null)
     {

@@ -49,10 +49,7 @@ public sealed class DeviceAgentTests(ServerFixture fixture) : AppTest(fixture)
     public async Task Unreachable_registration_offers_retry_which_tries_again_and_cancel_signs_out_to_login()
     {
         var me = await Api.RegisterAsync(Server, NewName("agent"));
-        var closed = new TcpListener(IPAddress.Loopback, 0);
-        closed.Start();
-        var port = ((IPEndPoint)closed.LocalEndpoint).Port;
-        closed.Stop();
+        var port = ClosedPort();
         StartPhone();
         Phone.OnUi(() => Microsoft.Maui.Controls.Application.Current!.Resources["DeviceInfoUrl"] = $"http://127.0.0.1:{port}/devices/");
 
@@ -200,5 +197,15 @@ public sealed class RealtimeConnectionTests
         using var window = new CancellationTokenSource(3500);
         try { while (await again.ReadLineAsync(window.Token) == "{\"type\":\"ping\"}") pings++; } catch (OperationCanceledException) { }
         Assert.InRange(pings, 1, 4);
+    }
+
+    [Fact]
+    public async Task Stopping_before_the_first_connection_ends_the_wait_for_it()
+    {
+        var tcp = new TcpClientManager("127.0.0.1", AppTest.ClosedPort());
+        var connected = tcp.StartAsync("{\"type\":\"hello\",\"api_key\":\"k\"}");
+
+        tcp.Dispose();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => connected.WaitAsync(TimeSpan.FromSeconds(5)));
     }
 }
