@@ -25,7 +25,7 @@ namespace Obrilia
             if(DeviceInfo.Current.Platform == DevicePlatform.Android || DeviceInfo.Current.Platform == DevicePlatform.iOS)
             {
                 // Ẩn navigation bar mặc định cho Android và iOS, vì chúng ta sẽ sử dụng Shell navigation bar
-                NavigationPage.SetHasNavigationBar(navPage, false);
+                NavigationPage.SetHasNavigationBar(navPage.CurrentPage, false);
                 navPage.BarBackgroundColor = Colors.Black;
                 navPage.BarTextColor = Colors.White;
             }

@@ -110,7 +110,7 @@ public partial class CallPage : ContentPage
                 return;
             }
 
-            var client = new HttpClient();
+            using var client = new HttpClient();
             client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
 
             var endpoint = "https://calls.example/nathcall/call/";
@@ -123,7 +123,7 @@ public partial class CallPage : ContentPage
             var json = JsonSerializer.Serialize(new { recipient_nathlink = recipientNathlink });
             var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
-            var response = await client.PostAsync(endpoint, content);
+            using var response = await client.PostAsync(endpoint, content);
 
             if (!response.IsSuccessStatusCode)
             {
@@ -147,7 +147,7 @@ public partial class CallPage : ContentPage
                 return;
             }
 
-            await Shell.Current.GoToAsync($"callsession?callId={callId}&callKey={callKey ?? ""}&caller={recipientNathlink}&avatar={callerAvatar ?? ""}&status={status}&isIncoming=false");
+            await Shell.Current.GoToAsync($"callsession?callId={Uri.EscapeDataString(callId)}&callKey={Uri.EscapeDataString(callKey ?? "")}&caller={Uri.EscapeDataString(recipientNathlink)}&avatar={Uri.EscapeDataString(callerAvatar ?? "")}&status={Uri.EscapeDataString(status)}&isIncoming=false");
         }
         catch (Exception ex)
         {
@@ -222,8 +222,6 @@ public partial class CallPage : ContentPage
         if (_callLogsLoaded)
             return;
 
-        _callLogsLoaded = true;
-
         try
         {
             var token = await _auth.GetOrRefreshAccessTokenAsync();
@@ -237,13 +235,14 @@ public partial class CallPage : ContentPage
                     endpoint = endpointString;
             }
 
-            var client = new HttpClient();
+            using var client = new HttpClient();
             client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
 
-            var response = await client.GetAsync(endpoint);
+            using var response = await client.GetAsync(endpoint);
             var raw = await response.Content.ReadAsStringAsync();
             if (response.IsSuccessStatusCode)
             {
+                _callLogsLoaded = true;
                 Preferences.Set(LocalCallLogsPreferenceKey, raw);
                 var logs = ParseCallLogs(raw);
                 ApplyCallLogs(logs);

@@ -344,7 +344,11 @@ public partial class ChatsPage : ContentPage
                 }
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            if (sender is CollectionView cv) cv.SelectedItem = null;
+            await this.DisplayAlertAsync("Error", "Could not open the chat: " + ex.Message, "OK");
+        }
     }
 
     private async void OnChatTapped(object? sender, TappedEventArgs e)

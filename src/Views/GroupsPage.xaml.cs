@@ -157,9 +157,9 @@ public partial class GroupsPage : ContentPage
                 }
             }
         }
-        catch
+        catch (Exception ex)
         {
-            // Ignore refresh errors.
+            await DisplayAlertAsync("Error", "Could not fetch groups: " + ex.Message, "OK");
         }
     }
 

@@ -43,8 +43,12 @@ public sealed class CallsTests(ServerFixture fixture) : AppTest(fixture)
         Assert.Contains("list (0 items)", Screen);
         Assert.Contains("No contacts found from chat participants yet.", Screen);
 
-        // Newest first; from the tab and by a swipe.
+        // Newest first; from the tab and by a swipe. A first fetch that failed is made again on the next visit.
+        Phone.OnUi(() => Microsoft.Maui.Controls.Application.Current!.Resources["NathcallLogsEndpoint"] = Server.BaseUrl + "/nathcall/nowhere/");
         Run("tap LogsTabButton");
+        Assert.Contains("CallLogsCollectionView: list (0 items)", Screen);
+        Phone.OnUi(() => Microsoft.Maui.Controls.Application.Current!.Resources.Remove("NathcallLogsEndpoint"));
+        Run("tap ContactsTabButton", "tap LogsTabButton");
         Assert.Matches($@" #0 {c.Nathlink} \(incoming, ended\) \| 00:00 \|.*\n +#1 {b.Nathlink} \(outgoing, ended\)", Screen);
         Run("swipe CallLogsCollectionView right");
         Assert.Contains("NathlinkEntry: [nobody-like-this]", Screen);
@@ -58,7 +62,7 @@ public sealed class CallsTests(ServerFixture fixture) : AppTest(fixture)
     [Fact]
     public async Task Outgoing_call_carries_encrypted_audio_both_ways_and_ends_into_the_call_logs()
     {
-        var (a, b) = await TwoUsersWithAChatAsync();
+        var (a, b) = await TwoUsersWithAChatAsync("b&o"); // a nathlink that must be escaped in the call page's query
         using var ring = await b.ConnectDeviceAsync(Server);
         var mic = Pcm(1, 250);
         var speaker = TempFile();
@@ -160,10 +164,10 @@ public sealed class CallsTests(ServerFixture fixture) : AppTest(fixture)
         Assert.Contains("=== ChatsPage", Screen);
     }
 
-    async Task<(Api a, Api b)> TwoUsersWithAChatAsync()
+    async Task<(Api a, Api b)> TwoUsersWithAChatAsync(string callee = "b")
     {
         var a = await Api.RegisterAsync(Server, NewName("a"));
-        var b = await Api.RegisterAsync(Server, NewName("b"));
+        var b = await Api.RegisterAsync(Server, NewName(callee));
         await b.SayAsync(await b.DirectRoomWithAsync(a), "hi");
         return (a, b);
     }

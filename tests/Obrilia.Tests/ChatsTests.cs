@@ -210,7 +210,11 @@ public sealed class ChatsTests(ServerFixture fixture) : AppTest(fixture)
         await b.PostAsync("/chats/", new { name = team, participants = new[] { a.Nathlink }, room_type = "group" });
         StartPhone();
         LogIn(a);
+        Phone.OnUi(() => Application.Current!.Resources["ChatsEndpoint"] = $"http://127.0.0.1:{ClosedPort()}/chats/");
         Run("tap GroupsButton");
+        WaitFor("[alert] Error: Could not fetch groups: ");
+        Phone.OnUi(() => Application.Current!.Resources.Remove("ChatsEndpoint"));
+        Run("answer OK", "tap GroupsButton");
         WaitFor(team);
         Assert.Contains("=== GroupsPage", Screen);
         Assert.Equal([team], Rows().Select(r => r[1]));
