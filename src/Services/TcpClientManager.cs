@@ -204,7 +204,7 @@ namespace Obrilia.Services
 
             var data = Encoding.UTF8.GetBytes(text + "\n");
 
-            // Do not hold the lock while awaiting socket I/O (can freeze UI and create send/receive deadlocks).
+            // Do not hold _sync while awaiting socket I/O (can freeze UI and create send/receive deadlocks); the send lock is awaited.
             await _sendLock.WaitAsync(token).ConfigureAwait(false);
             try
             {
